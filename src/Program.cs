@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Timers;
 
 namespace MinerHelper.watcher
@@ -35,6 +36,8 @@ namespace MinerHelper.watcher
             timer.Start();
         }
 
+        // One writer at a time: ticks and Main may log together, and each call reopens the file.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void writeLog(string log)
         {
             Console.WriteLine(log);
@@ -49,6 +52,8 @@ namespace MinerHelper.watcher
 
 
         //Évènement de vérification du processus
+        // A tick that runs past the interval overlaps the next one; one tick at a time keeps the PID lists whole.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             //Récupérer les instances de Miner Hepler
@@ -89,6 +94,7 @@ namespace MinerHelper.watcher
                     if (p!=null) {
                         writeLog("Process redémarrer nouveau PID: #" + p.Id + "\n");
                         mhPID.Add(p.Id);
+                        p.Dispose();
                         missingPID.Remove(pid);
                     }
                 }
@@ -153,6 +159,7 @@ namespace MinerHelper.watcher
                     writeLog("Démarrage du processus #" + p.Id);
                     mhPID.Clear();
                     mhPID.Add(p.Id);
+                    p.Dispose();
                     startTimer();
                 }
             }
